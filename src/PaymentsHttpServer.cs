@@ -262,8 +262,8 @@ public class PaymentsHttpServer : MonoBehaviour
     public string chat_message(string request)
     {
         request = request.Replace("buyer=", "Chat: ");
-        request = request.Replace("&chat=", ":");
         request = request.Replace("&chat=Pay", "");
+        request = request.Replace("&chat=", ":");
         request = request.Replace("+", " ");
 
         request = request.Replace("%2E", ".");
