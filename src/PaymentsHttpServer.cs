@@ -359,8 +359,8 @@ public class PaymentsHttpServer : MonoBehaviour
             }
         }
         Debug.Log(request + "Time: " + s);
-        var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": invisible " + s, (int)(int.Parse(s) * price_freeze_monster
-                * weatherClient.price_freeze_monster_multiply));
+        var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": invisible " + s, (int)(int.Parse(s) * price_invisible
+                * weatherClient.price_invisible_multiply));
         string res = task.GetAwaiter().GetResult();
         lastInvoice = buyer_name_html + " invisible " + s;
         website_counter++;
@@ -712,6 +712,7 @@ public class PaymentsHttpServer : MonoBehaviour
     }
     public void update_priceList()
     {
+        weatherClient.update_canvas();
     }
     public void check_priceList()
     {

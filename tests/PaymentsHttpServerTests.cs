@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // Each test starts the program's own setup, streamer Bob, on a free port, and stops it after.
@@ -12,6 +13,7 @@ public class PaymentsHttpServerTests : IDisposable
     private static readonly HttpClient http = new HttpClient();
     private readonly GameObject server;
     private readonly PaymentsHttpServer script;
+    private readonly WeatherLndClient client;
     private readonly string url;
 
     public PaymentsHttpServerTests()
@@ -23,6 +25,7 @@ public class PaymentsHttpServerTests : IDisposable
         url = "http://localhost:" + port + "/";
         server = Program.Setup(port.ToString(), "Bob");
         script = server.GetComponent<PaymentsHttpServer>();
+        client = server.GetComponent<WeatherLndClient>();
     }
 
     public void Dispose()
@@ -95,5 +98,58 @@ public class PaymentsHttpServerTests : IDisposable
     {
         Assert.Equal("", Post("buyer=Alice&target=Bob&time=&freeze=Pay"));
         Assert.StartsWith("15,900,", Post("updatePrice"));
+    }
+
+    [Fact]
+    public void StreamerNameReachesPageAndMemos()
+    {
+        script.streamer_name_input.text = "Carol";
+        script.update_streamer_name();
+        Assert.Equal("Your name is set to: Carol", script.streamer_name_output.text);
+        Assert.Contains("Play along with Carol", http.GetStringAsync(url).Result);
+        AssertInvoice(900, "Alice->Carol: star ", Post("buyer=Alice&star=Pay"));
+    }
+
+    [Fact]
+    public void SwitchedOffEffectIsPricedZero()
+    {
+        new GameObject("StarToggle").AddComponent<Toggle>().isOn = false;
+        script.setStar();
+        Assert.StartsWith("15,0,200,", Post("updatePrice"));
+    }
+
+    [Fact]
+    public void InvisiblePriceReachesListCanvasAndInvoice()
+    {
+        new GameObject("InvisibleInput").AddComponent<InputField>().text = "20";
+        script.update_invisiblePrice();
+        string prices = Post("updatePrice");
+        Assert.Equal("20", prices.Split(',')[12]);
+        Assert.Equal(prices, client.canvas_text.text);
+        AssertInvoice(40, "Alice->Bob: invisible 2", Post("buyer=Alice&target=Bob&time=2&invisible=Pay"));
+    }
+
+    [Fact]
+    public void UpdateShowsCountersAfterABuy()
+    {
+        Post("buyer=Alice&star=Pay");
+        server.SendMessage("Update");
+        Assert.Equal("Website Counter- 1", script.website_counter_output.text);
+        Assert.Equal("Invoice- Alice star", script.website_invoice_output.text);
+    }
+
+    [Fact]
+    public void UpdateRefreshesPriceListEveryFiveSeconds()
+    {
+        client.price_star_multiply = 2;
+        Time.deltaTime = 5;
+        server.SendMessage("Update");
+        Assert.Equal("1800", client.canvas_text.text.Split(',')[1]);
+    }
+
+    [Fact]
+    public void ResShowsAKleinInvoiceOf19()
+    {
+        Assert.Matches("<br>(lnstub19sat:[0-9a-f]{64}:klein)</div >.*qrcode\\('\\1'\\)", script.res(null));
     }
 }
