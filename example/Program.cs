@@ -1,11 +1,22 @@
 // The start: does Unity's part for PaymentsHttpServer and WeatherLndClient, and no more.
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 
 public static class Program
 {
+    // As Unity does, an exception that no script catches on another thread is logged, and the program runs on.
+    static Program()
+    {
+        ExceptionHandling.SetUnhandledExceptionHandler(e =>
+        {
+            UnityEngine.Debug.Log(e.ToString());
+            return true;
+        });
+    }
+
     public static void Main(string[] args)
     {
         GameObject server = Setup("8078", args.Length > 0 ? args[0] : null);
