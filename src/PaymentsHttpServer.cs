@@ -808,11 +808,12 @@ public class WebServer
                         try
                         {
                             var request = ctx.Request;
+                            string body;
                             using (StreamReader reader = new StreamReader(request.InputStream, request.ContentEncoding))
                             {
-                                last_request = reader.ReadToEnd();
+                                last_request = body = reader.ReadToEnd();
                             }
-                            string rstr = _responderMethod(last_request);
+                            string rstr = _responderMethod(body);
                             byte[] buf = Encoding.UTF8.GetBytes(rstr);
                             ctx.Response.ContentLength64 = buf.Length;
                             ctx.Response.OutputStream.Write(buf, 0, buf.Length);
