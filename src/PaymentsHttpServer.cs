@@ -109,7 +109,13 @@ public class PaymentsHttpServer : MonoBehaviour
     }
     void Start()
     {
-        ws = new WebServer(SendResponse, "http://*:" + webserverPort + "/");
+        ws = new WebServer(request =>
+        {
+            lock (this)
+            {
+                return SendResponse(request);
+            }
+        }, "http://*:" + webserverPort + "/");
         ws.Run();
         path = Application.dataPath;
         StartCoroutine(GetPublicIP());

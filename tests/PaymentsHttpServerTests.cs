@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -136,6 +138,23 @@ public class PaymentsHttpServerTests : IDisposable
         server.SendMessage("Update");
         Assert.Equal("Website Counter- 1", script.website_counter_output.text);
         Assert.Equal("Invoice- Alice star", script.website_invoice_output.text);
+    }
+
+    [Fact]
+    public async Task BuysAtTheSameTimeKeepTheirBuyersAndAllCount()
+    {
+        ThreadPool.SetMinThreads(16, 16);
+        Task<HttpResponseMessage>[] buys = new Task<HttpResponseMessage>[200];
+        for (int i = 0; i < buys.Length; i++)
+        {
+            buys[i] = http.PostAsync(url, new StringContent("buyer=Buyer" + i + "&star=Pay"));
+        }
+        for (int i = 0; i < buys.Length; i++)
+        {
+            AssertInvoice(900, "Buyer" + i + "->Bob: star ", await (await buys[i]).Content.ReadAsStringAsync());
+        }
+        server.SendMessage("Update");
+        Assert.Equal("Website Counter- 200", script.website_counter_output.text);
     }
 
     [Fact]
