@@ -422,7 +422,7 @@ public class PaymentsHttpServer : MonoBehaviour
         buyer_name_html = get_buyer_name(request);
         Debug.Log("GetName: " + buyer_name_html);
 
-        if (request.Contains("day"))
+        if (request.Contains("&day="))
         { //day
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": day ", (int)(price_bright * weatherClient.price_dark_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -430,10 +430,10 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("freeze_monster")) return freeze_monster(request);
-        if (request.Contains("freeze")) return freeze(request);
-        if (request.Contains("invisible")) return invisible(request);
-        if (request.Contains("angry"))
+        if (request.Contains("&freeze_monster=")) return freeze_monster(request);
+        if (request.Contains("&freeze=")) return freeze(request);
+        if (request.Contains("&invisible=")) return invisible(request);
+        if (request.Contains("&angry="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": angry ", (int)(price_angry * weatherClient.price_angry_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -441,7 +441,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("night"))
+        if (request.Contains("&night="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": night ", (int)(price_dark * weatherClient.price_dark_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -449,7 +449,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("blackspot"))
+        if (request.Contains("&blackspot="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": blackspot ", (int)(price_black * weatherClient.price_black_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -457,7 +457,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("swap_normal"))
+        if (request.Contains("&swap_normal="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": keysNormal ", (int)(price_keysNormal * weatherClient.price_swap_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -465,7 +465,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("swap"))
+        if (request.Contains("&swap="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": swapKeys ", (int)(price_swap * weatherClient.price_swap_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -473,7 +473,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("stopInvisible"))
+        if (request.Contains("&stopInvisible="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": stopInvisible ", price_visible);
             string r = task.GetAwaiter().GetResult();
@@ -481,7 +481,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("newlife"))
+        if (request.Contains("&newlife="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": new life ", price_newLife);
             string r = task.GetAwaiter().GetResult();
@@ -489,7 +489,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("star"))
+        if (request.Contains("&star="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": star ", (int)(price_star * weatherClient.price_star_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -497,11 +497,11 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("chat"))
+        if (request.Contains("&chat="))
         {
             return chat_message(request);
         }
-        if (request.Contains("Music"))
+        if (request.Contains("&Music="))
         {
             string[] array = request.Split('&');
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": " + array[1].Replace("+", " "), (int)(price_music * weatherClient.price_music_multiply));
@@ -510,7 +510,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("soldier"))
+        if (request.Contains("&soldier="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": soldier ", (int)(price_soldier * weatherClient.price_soldier_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -518,7 +518,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("attack"))
+        if (request.Contains("&attack="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": attack ", (int)(price_attack * weatherClient.price_attack_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -526,7 +526,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("openCage"))
+        if (request.Contains("&openCage="))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": open_cage ", (int)(price_openCage * weatherClient.price_openCage_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -534,7 +534,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("disco=Stop"))
+        if (request.Contains("&disco=Stop"))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": stopDisco ", (int)(price_disco * weatherClient.price_disco_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -542,7 +542,7 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("disco=Pay"))
+        if (request.Contains("&disco=Pay"))
         {
             var task = weatherClient.GetWeatherInvoice(buyer_name_html + "->" + target_name_html + ": disco ", (int)(price_disco * weatherClient.price_disco_multiply));
             string r = task.GetAwaiter().GetResult();
@@ -550,10 +550,10 @@ public class PaymentsHttpServer : MonoBehaviour
             website_counter++;
             return r;
         }
-        if (request.Contains("shop") || request.Contains("steal"))
+        if (request.Contains("&shop=") || request.Contains("&steal="))
         { //shop
             bool steal = false;
-            if (request.Contains("steal"))
+            if (request.Contains("&steal="))
             {
                 steal = true;
             }
@@ -572,7 +572,7 @@ public class PaymentsHttpServer : MonoBehaviour
             text = text.Replace("buyer=&", "buyer=Stranger&");
 
             Debug.Log("Shop." + text);
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 1; i < array.Length; i++)
             {
                 Debug.Log(array[i]);
                 if (array[i].Contains("sheep") && array[i].Length > 6)

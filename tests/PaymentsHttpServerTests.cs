@@ -55,6 +55,7 @@ public class PaymentsHttpServerTests : IDisposable
         Assert.Contains("Hello Alice.", page);
         Assert.DoesNotContain("type=\"hidden\" name=\"buyer\">", page);
         Assert.Equal(3, page.Split("name = \"target\" value=\"Bob\"").Length - 1);
+        Assert.Contains("Hello Sunday.", Post("buyer=Sunday"));
     }
 
     [Fact]
@@ -93,6 +94,7 @@ public class PaymentsHttpServerTests : IDisposable
         string goods = "&sheep=2&rabbit=&apple=3&hplarge=1";
         AssertInvoice(36, "Buy: Alice->Bob: sheep 2,apple 3,hplarge 1,", Post("buyer=Alice" + goods + "&shop=Buy"));
         AssertInvoice(36, "Steal: Alice->Bob: sheep 2,apple 3,hplarge 1,", Post("buyer=Alice" + goods + "&steal=Steal"));
+        AssertInvoice(10, "Buy: sheepdog->Bob: sheep 2,", Post("buyer=sheepdog&sheep=2&shop=Buy"));
     }
 
     [Fact]
