@@ -268,7 +268,7 @@ public class PaymentsHttpServer : MonoBehaviour
     public string chat_message(string request)
     {
         request = request.Replace("buyer=", "Chat: ");
-        request = request.Replace("&chat=Pay", "");
+        request = Regex.Replace(request, "&chat=Pay$", "");
         request = request.Replace("&chat=", ":");
         request = request.Replace("+", " ");
 

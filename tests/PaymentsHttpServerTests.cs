@@ -80,6 +80,7 @@ public class PaymentsHttpServerTests : IDisposable
     public void ChatMemoIsDecoded()
     {
         AssertInvoice(10, "Chat: Alice:Hi there, 100%!", Post("buyer=Alice&chat=Hi+there%2C+100%25%21&chat=Pay"));
+        AssertInvoice(10, "Chat: Alice:Pay the star", Post("buyer=Alice&chat=Pay+the+star&chat=Pay"));
     }
 
     [Fact]
