@@ -824,7 +824,10 @@ public class WebServer
                             ctx.Response.ContentLength64 = buf.Length;
                             ctx.Response.OutputStream.Write(buf, 0, buf.Length);
                         }
-                        catch { }
+                        catch (Exception e)
+                        {
+                            Debug.Log(e);
+                        }
                         finally
                         {
                             ctx.Response.OutputStream.Close();
