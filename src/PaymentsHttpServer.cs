@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections;
@@ -251,7 +252,7 @@ public class PaymentsHttpServer : MonoBehaviour
 
     public string res(HttpListenerRequest request)
     {
-        CreateInvoice();
+        CreateInvoice().GetAwaiter().GetResult();
         Debug.Log("invoice " + invoice);
         return "<HTML><script type='text/javascript' src='https://ajax.googleapis.com/ajax/libs/jquery/1.11.0/jquery.min.js'></script>" +
             "<script type='text/javascript' src='https://cdn.rawgit.com/jeromeetienne/jquery-qrcode/master/jquery.qrcode.min.js'></script>" +
@@ -260,7 +261,7 @@ public class PaymentsHttpServer : MonoBehaviour
             "jQuery('#qrcode').qrcode('" + invoice + "');});</script></HTML>";
     }
 
-    public async void CreateInvoice()
+    public async Task CreateInvoice()
     {
         invoice = await weatherClient.AddInvoice(19, "klein");
     }
