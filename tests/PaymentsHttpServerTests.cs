@@ -146,6 +146,7 @@ public class PaymentsHttpServerTests : IDisposable
     [Fact]
     public async Task BuysAtTheSameTimeKeepTheirBuyersAndAllCount()
     {
+        // As many answers at once as a machine with more cores would run.
         ThreadPool.SetMinThreads(16, 16);
         Task<HttpResponseMessage>[] buys = new Task<HttpResponseMessage>[200];
         for (int i = 0; i < buys.Length; i++)
