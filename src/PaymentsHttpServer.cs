@@ -312,7 +312,7 @@ public class PaymentsHttpServer : MonoBehaviour
         string res = "";
         for (int c = 0; c < request.Length; c++)
         {
-            if (("" + request[c]).Contains("&"))
+            if (request[c] == '&')
             {
                 break;
             }
