@@ -688,9 +688,7 @@ public class PaymentsHttpServer : MonoBehaviour
         using (WWW www = new WWW("https://ipv4.myexternalip.com/raw"))
         {
             yield return www;
-            string externalIpString = www.text;
-            Regex.Replace(externalIpString, @"\s+", "");
-            externalIp = LndHelper.RemoveWhitespace(externalIpString);
+            externalIp = LndHelper.RemoveWhitespace(www.text);
             Debug.Log(www.text);
         }
     }
