@@ -694,8 +694,8 @@ public class PaymentsHttpServer : MonoBehaviour
     }
     public string generateHtml()
     {
-        Debug.Log(File.ReadAllText(path + "/Resources/Project1.html"));
         string html = File.ReadAllText(path + "/Resources/Project1.html");
+        Debug.Log(html);
         string buyerNameEncoded = WebUtility.HtmlEncode(buyer_name_html);
         string targetNameEncoded = WebUtility.HtmlEncode(target_name_html);
         if (buyer_name_html.Length > 1)
